@@ -238,6 +238,11 @@ namespace PrilaNia
         public const string UPGRADE_V16_FAIL_COUNT = "UPGRADE_V16_FAIL_COUNT";
 
         /// <summary>
+        /// 服务器地址（未配置时使用默认地址）
+        /// </summary>
+        public const string SERVER_URL = "SERVER_URL";
+
+        /// <summary>
         /// 初始化
         /// </summary>
         public static void Init()
