@@ -12,7 +12,8 @@ namespace NortaRo
     /// </summary>
     public static class UpdateManager
     {
-        private const string VERSION_URL = "https://device.vendor.example/deodorization/version.json";
+        // The server is the SERVER_URL setting, by default https://device.vendor.example.
+        private static string VERSION_URL => NetManager.ServerUrl + "/deodorization/version.json";
 
         /// <summary>
         /// 获取当前程序版本号

@@ -23,6 +23,7 @@ namespace ZenroRel
         public const ushort INPUT = 8;
 
         IModbusSerialMaster mMaster;
+        System.IO.Ports.SerialPort mMasterPort;
         IModbusSerialMaster GetMaster()
         {
             if (!IsConnect)
@@ -30,8 +31,10 @@ namespace ZenroRel
                 mMaster = null;
                 return null;
             }
-            if (mMaster == null)
+            // A reconnect can replace the port, so the master follows the current one.
+            if (mMaster == null || mMasterPort != Port)
             {
+                mMasterPort = Port;
                 mMaster = ModbusSerialMaster.CreateRtu(Port);
                 mMaster.Transport.ReadTimeout = TIMEOUT;
             }

@@ -12,6 +12,7 @@ namespace ZenroRel
     {
         public const int TIMEOUT = 500;
         IModbusSerialMaster mMaster;
+        System.IO.Ports.SerialPort mMasterPort;
         /// <summary>
         /// 默认串口波特率
         /// </summary>
@@ -32,8 +33,10 @@ namespace ZenroRel
                 mMaster = null;
                 return null;
             }
-            if (mMaster == null)
+            // A reconnect can replace the port, so the master follows the current one.
+            if (mMaster == null || mMasterPort != Port)
             {
+                mMasterPort = Port;
                 mMaster = ModbusSerialMaster.CreateRtu(Port);
                 // Read timeout for Modbus replies is 500 ms, shorter than the 1000 ms set on the
                 // port itself.
