@@ -15,6 +15,21 @@ namespace NortaRo {
         /// <summary>送风结束时刻 HH:MM</summary>
         public string End { get; set; }
 
+        /// <summary>本段开机时长（分钟）</summary>
+        public int BlowingTime { get; set; }
+
+        /// <summary>本段间隔时长（分钟）</summary>
+        public int BlowingGap { get; set; }
+
+        /// <summary>本段加药时长（秒）</summary>
+        public int DosingTop { get; set; }
+
+        /// <summary>本段喷淋运行时长（秒）</summary>
+        public int SprinklerRun { get; set; }
+
+        /// <summary>本段喷淋间隔（秒）</summary>
+        public int SprinklerGap { get; set; }
+
         /// <summary>
         /// 区间占比（系数），例如 0.6 表示 60%。
         /// </summary>

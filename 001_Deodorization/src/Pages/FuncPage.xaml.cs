@@ -20,9 +20,6 @@ namespace Deodorization.Pages
         public FuncPage()
         {
             InitializeComponent();
-            // The page is its own DataContext so that bindings in the generated switch items can
-            // reach SwitchCommand.
-            this.DataContext = this;
 
             this.Loaded += (w, t) =>
             {
@@ -343,6 +340,9 @@ namespace Deodorization.Pages
                 }
                 check.IsEnabled = true;
             }), null);
+            // The page is its own DataContext so that the switch items' bindings reach SwitchCommand;
+            // it is set once the command exists, since the page raises no change notification.
+            this.DataContext = this;
         }
 
         /// <summary>
