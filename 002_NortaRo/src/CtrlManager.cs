@@ -24,8 +24,9 @@ namespace NortaRo
         // Snapshot 快速模式：后台任务读取的无锁参数快照
         private static volatile RuntimeParams mActiveParams = new RuntimeParams(10, 10, 10, 120, 0, 60, false);
         /// <summary>
-        /// Goes up by one on every snapshot swap: here, in sprinklerTask, in StopDevices and in
-        /// ChangeSprinkler. A reader can compare two values to notice a change.
+        /// Goes up by one on every snapshot swap: here, in sprinklerTask, in StopDevices, in
+        /// ChangeSprinkler and when settings are reloaded. A reader can compare two values to notice
+        /// a change.
         /// </summary>
         private static int mParamsVersion = 0;
         private static readonly object mWriteLock = new object();
@@ -896,6 +897,21 @@ namespace NortaRo
             int.TryParse(ConfigData.GetOne("BLOWING_GAP"), out int gap);
             BlowingMinute = min > 0 ? min : 10;
             BlowingGap = gap > 0 ? gap : 10;
+            syncActiveParams();
+        }
+
+        /// <summary>
+        /// Rebuilds the snapshot from the values in force, so that what the home page and ParamWin
+        /// set is what SnapshotManualParams saves.
+        /// </summary>
+        private static void syncActiveParams()
+        {
+            lock (mWriteLock)
+            {
+                mActiveParams = new RuntimeParams(BlowingMinute, BlowingGap, mDosingTop, DosingSecond / 60,
+                    SprinklerRun, SprinklerGap, IsSprinklerOpen);
+                Interlocked.Increment(ref mParamsVersion);
+            }
         }
 
         /// <summary>
@@ -923,6 +939,7 @@ namespace NortaRo
 
             SprinklerRun = run;
             SprinklerGap = gapp;
+            syncActiveParams();
         }
 
         public static void UpdateDosing()
@@ -934,6 +951,7 @@ namespace NortaRo
             mAirTime = double.Parse(ConfigData.GetOne("AIR_TIME"));
             // 自动加药 补药次数
             DosingSupplyRemaining = int.Parse(ConfigData.GetOne("DOSING_SUPPLY_REMAINING"));
+            syncActiveParams();
         }
 
         public static void UpdateBlowing()

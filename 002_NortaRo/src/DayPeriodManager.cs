@@ -306,54 +306,29 @@ namespace NortaRo
             return nowMin >= start || nowMin < end;
         }
 
-        /// <summary>退舱 AB 档生效值：后台 CONFIG/SYS × 强度系数（与 MODE 修饰一致）。</summary>
+        /// <summary>
+        /// 时段生效值：本段自身的开机、间隔、加药与喷淋参数。阶段开启时按猪只数系数经 StageCalculator
+        /// 换算，关闭时按录入值，与 DayPeriodWin / DayPeriodEditWin 的预览一致。
+        /// </summary>
         public static RuntimeParams BuildParams(DayPeriod period, int pigCount,
             bool stageEnabled, int dosingUse, bool sprinklerOpen)
         {
             if (period == null) throw new ArgumentNullException(nameof(period));
 
-            double eff = period.EffectiveFactor;
-            if (eff < 0.1) eff = 0.1;
-            if (eff > 5.0) eff = 5.0;
-
-            int h, gap, dTop, sTop, sGap;
+            int blowH = period.BlowingTime;
+            int blowGap = period.BlowingGap;
+            int dos = period.DosingTop;
+            int spH = period.SprinklerRun;
+            int spGap = period.SprinklerGap;
             if (stageEnabled)
             {
                 double pigMultiplier = StageCalculator.GetMultiplier(pigCount);
-                StageConfig sc = StageManager.CurrentStage;
-                if (sc == null)
-                {
-                    RuntimeParams ap = CtrlManager.ActiveParams;
-                    h = ap.BlowingTime;
-                    gap = ap.BlowingGap;
-                    dTop = ap.DosingTop;
-                    sTop = ap.SprinklerRun;
-                    sGap = ap.SprinklerGap;
-                }
-                else
-                {
-                    h = StageCalculator.GetActualBlowingTime(sc.BlowingTime, pigMultiplier);
-                    gap = StageCalculator.GetActualBlowingGap(sc.BlowingGap, pigMultiplier);
-                    dTop = StageCalculator.GetActualDosingTop(sc.DosingTop, pigMultiplier);
-                    sTop = StageCalculator.GetActualSprinklerRun(sc.SprinklerRun, pigMultiplier);
-                    sGap = StageCalculator.GetActualSprinklerGap(sc.SprinklerGap, pigMultiplier);
-                }
+                blowH = StageCalculator.GetActualBlowingTime(blowH, pigMultiplier);
+                blowGap = StageCalculator.GetActualBlowingGap(blowGap, pigMultiplier);
+                dos = StageCalculator.GetActualDosingTop(dos, pigMultiplier);
+                spH = StageCalculator.GetActualSprinklerRun(spH, pigMultiplier);
+                spGap = StageCalculator.GetActualSprinklerGap(spGap, pigMultiplier);
             }
-            else
-            {
-                RuntimeParams ap = CtrlManager.ActiveParams;
-                h = ap.BlowingTime;
-                gap = ap.BlowingGap;
-                dTop = ap.DosingTop;
-                sTop = ap.SprinklerRun;
-                sGap = ap.SprinklerGap;
-            }
-
-            int blowH = Math.Max(1, (int)Math.Round(h * eff));
-            int blowGap = Math.Max(1, (int)Math.Round(gap / eff));
-            int dos = Math.Max(1, (int)Math.Round(dTop * eff));
-            int spH = sTop <= 0 ? 0 : Math.Max(1, (int)Math.Round(sTop * eff));
-            int spGap = sGap <= 0 ? 0 : Math.Max(0, (int)Math.Round(sGap / eff));
 
             return new RuntimeParams(
                 blowingTime: blowH,

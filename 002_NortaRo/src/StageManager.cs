@@ -22,6 +22,9 @@ namespace NortaRo {
 
         public static void Start() {
             Load();
+            // Setting the last check to yesterday makes the first tick after start count today as
+            // a new day, so the age goes up by one.
+            mLastCheckedDate = DateTime.Now.Date.AddDays(-1);
             mIsRunning = true;
             // The timer first ticks every second so the deferred start fires soon after network
             // registration. Once it has fired, the tick slows to once a minute.
@@ -72,10 +75,6 @@ namespace NortaRo {
                         mStages = new List<StageConfig>();
                     }
                 }
-                var today = DateTime.Now.Date;
-                // Setting the last check to yesterday makes the first tick after a load count
-                // today as a new day, so the age goes up by one.
-                mLastCheckedDate = today.AddDays(-1);
                 // 仅在配置完好时套用当前阶段参数
                 if (mEnabled && mPigCount >= StageCalculator.MIN_PIG_COUNT && mPigCount <= StageCalculator.MAX_PIG_COUNT
                     && mStages.Count > 0 && mCurrentIndex >= 0 && mCurrentIndex < mStages.Count) {
@@ -393,7 +392,7 @@ namespace NortaRo {
         static volatile bool mEnabled = false;
         static volatile bool mAutoSwitch = true;
         static volatile bool mAgeAutoInc = true;  // 天龄自增开关
-        static DateTime mLastCheckedDate = DateTime.MinValue;  // Load 时设为昨天
+        static DateTime mLastCheckedDate = DateTime.MinValue;  // Start 时设为昨天
         static readonly object mLock = new object();
         static volatile bool mIsRunning = false;
         static int mApplyVersion = 0;  // ApplyStageAsync 版本号，防连续点击回退

@@ -474,6 +474,22 @@ namespace PrilaNia
                 Key = STAGE_AGE_AUTO_INC,
                 Value = true.ToString()
             });
+            // The manual baselines that stage mode snapshots into and restores from, seeded as the
+            // v16 upgrade step copies them, since the snapshot only updates existing keys.
+            string[,] manuals = {
+                { MANUAL_BLOWING_TIME, "10" }, { MANUAL_BLOWING_GAP, "10" },
+                { MANUAL_DOSING_TOP, "10" }, { MANUAL_DOSING_USE, "120" },
+                { MANUAL_SPRINKLER_RUN, "60" }, { MANUAL_SPRINKLER_GAP, "60" },
+                { MANUAL_SPRINKLER_OPEN, false.ToString() }
+            };
+            for (int i = 0; i < manuals.GetLength(0); i++)
+            {
+                configs.Add(new ConfigModel
+                {
+                    Key = manuals[i, 0],
+                    Value = manuals[i, 1]
+                });
+            }
             configs.Add(new ConfigModel
             {
                 Key = DAY_PERIOD_ENABLED,

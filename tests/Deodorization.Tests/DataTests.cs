@@ -24,12 +24,12 @@ namespace Deodorization.Tests
             var config = TestDb.Config();
             var notSeeded = new[] { ConfigData.UPGRADE_V16_FAIL_COUNT, ConfigData.SERVER_URL };
             var keys = typeof(ConfigData).GetFields(BindingFlags.Public | BindingFlags.Static)
-                .Where(f => f.IsLiteral).Select(f => (string)f.GetValue(null)).Except(notSeeded)
-                .Where(k => !k.StartsWith("MANUAL_"));
+                .Where(f => f.IsLiteral).Select(f => (string)f.GetValue(null)).Except(notSeeded);
             Assert.Equal(keys.OrderBy(k => k), config.Keys.OrderBy(k => k));
             Assert.Equal("18", config[ConfigData.DB_VERSION]);
             Assert.Equal("True", config[ConfigData.AUTO_WATER]);
             Assert.Equal("[]", config[ConfigData.STAGE_DATA]);
+            Assert.Equal("10", config[ConfigData.MANUAL_BLOWING_TIME]);
 
             // A second start finds the file and changes nothing.
             DataManager.InitDatabase();
