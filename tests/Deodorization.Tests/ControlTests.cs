@@ -78,6 +78,92 @@ namespace Deodorization.Tests
         }
 
         [Fact]
+        public void StageFollowsPigAgeCountAndChoice()
+        {
+            EnableStages(1000, 20);
+            Assert.Equal(0, StageManager.CurrentIndex);
+
+            // Age 80 falls in 育肥前期 (71-110): 10 min / 3 min at x1.0.
+            StageManager.SetPigAge(80);
+            Assert.Equal(2, StageManager.CurrentIndex);
+            Assert.Equal((10, 3), (CtrlManager.ActiveParams.BlowingTime, CtrlManager.ActiveParams.BlowingGap));
+            // An age no stage covers keeps the stage.
+            StageManager.SetPigAge(500);
+            Assert.Equal(2, StageManager.CurrentIndex);
+
+            // 500 pigs: x0.5, so the time halves and the gap doubles.
+            StageManager.SetPigCount(500);
+            Assert.Equal((5, 6), (CtrlManager.ActiveParams.BlowingTime, CtrlManager.ActiveParams.BlowingGap));
+            StageManager.SetPigCount(50);
+            Assert.Equal(500, StageManager.PigCount);
+
+            // Applying a stage by hand (StageConfigWin's apply button) stores the choice.
+            StageManager.ApplyStageAsync(3, null);
+            Assert.Equal(3, StageManager.CurrentIndex);
+            Assert.Equal(6, CtrlManager.ActiveParams.DosingTop);
+            Assert.True(Wait.Until(() => ConfigData.GetOne("STAGE_CURRENT") == "3", 3000));
+        }
+
+        [Fact]
+        public void DialogSettingsReachTheController()
+        {
+            // TimeWin
+            ConfigData.UpdateValue("BLOWING_START", "07:30");
+            ConfigData.UpdateValue("BLOWING_END", "19:05");
+            CtrlManager.UpdateBlowing();
+            Assert.Equal(new TimeSpan(7, 30, 0), CtrlManager.BlowingStart);
+            Assert.Equal(new TimeSpan(19, 5, 0), CtrlManager.BlowingEnd);
+
+            // SupplyWin
+            ConfigData.UpdateValue("DOSING_SUPPLY_REMAINING", ConfigData.GetOne("DOSING_SUPPLY_TIMES"));
+            CtrlManager.UpdateDosing();
+            Assert.Equal(5, CtrlManager.DosingSupplyRemaining);
+
+            // SprinklerCtrl: 2 min 5 s on, 1 min off, then open.
+            ConfigData.UpdateValue("SPRINKLER_RUN", 125);
+            ConfigData.UpdateValue("SPRINKLER_GAP", 60);
+            ConfigData.UpdateValue("SPRINKLER_OPEN", true.ToString());
+            CtrlManager.ChangeSprinkler();
+            Assert.True(CtrlManager.IsSprinklerOpen);
+            Assert.Equal((125, 60, true), (CtrlManager.ActiveParams.SprinklerRun, CtrlManager.ActiveParams.SprinklerGap, CtrlManager.ActiveParams.SprinklerOpen));
+
+            // FuncPage's sprinkler master switch.
+            CtrlManager.ChangeSprinklerOn(false);
+            Assert.False(CtrlManager.IsSprinklerOn);
+            Assert.Equal("False", ConfigData.GetOne("SPRINKLER_ON"));
+        }
+
+        [Fact]
+        public void HerdMultiplierRoundsAndClamps()
+        {
+            Assert.Equal(1.2, StageCalculator.GetMultiplier(1234));
+            Assert.Equal(0.1, StageCalculator.GetMultiplier(0));
+            Assert.Equal(1.5, StageCalculator.GetMultiplier(3000));
+            Assert.Equal(3, StageCalculator.GetActualBlowingGap(5, 1.5));
+            Assert.Equal(1, StageCalculator.GetActualSprinklerRun(1, 0.1));
+            Assert.Equal(0, StageCalculator.GetActualSprinklerGap(0, 1.0));
+        }
+
+        [Fact]
+        public void DayPeriodsMustChainOverTheWindow()
+        {
+            DayPeriod P(string start, string end) => new DayPeriod { Start = start, End = end, BlowingTime = 5, BlowingGap = 3, DosingTop = 10 };
+
+            Assert.Null(DayPeriodManager.Validate(new[] { P("08:00", "12:00"), P("12:00", "18:00") }, "08:00", "18:00"));
+            Assert.Null(DayPeriodManager.Validate(new[] { P("02:00", "06:00"), P("22:00", "02:00") }, "22:00", "06:00"));
+            Assert.Null(DayPeriodManager.Validate(new[] { P("12:00", "00:00"), P("00:00", "12:00") }, "08:00", "08:00"));
+
+            Assert.Contains("数量", DayPeriodManager.Validate(new[] { P("08:00", "18:00") }, "08:00", "18:00"));
+            Assert.Contains("第 1 段开始", DayPeriodManager.Validate(new[] { P("09:00", "12:00"), P("12:00", "18:00") }, "08:00", "18:00"));
+            Assert.Contains("空隙或重叠", DayPeriodManager.Validate(new[] { P("08:00", "11:00"), P("12:00", "18:00") }, "08:00", "18:00"));
+            Assert.Contains("最后 1 段结束", DayPeriodManager.Validate(new[] { P("08:00", "12:00"), P("12:00", "17:00") }, "08:00", "18:00"));
+
+            Assert.False(DayPeriodManager.Save(true, new List<DayPeriod> { P("09:00", "12:00"), P("12:00", "08:00") }, out string error));
+            Assert.NotNull(error);
+            Assert.False(DayPeriodManager.IsEnabled);
+        }
+
+        [Fact]
         public void PigAgeGrowsOncePerDayNotPerReload()
         {
             EnableStages(1000, 20);
