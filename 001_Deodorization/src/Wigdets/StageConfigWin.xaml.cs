@@ -213,6 +213,7 @@ namespace Deodorization.Wigdets
             }
             PrilaNia.ConfigData.UpdateValue("STAGE_AUTO_SWITCH", "True");
             StageManager.ReloadConfig();
+            LoadData();
             Toast.Show("天龄自动切换已开启");
         }
 
@@ -224,6 +225,7 @@ namespace Deodorization.Wigdets
             }
             PrilaNia.ConfigData.UpdateValue("STAGE_AUTO_SWITCH", "False");
             StageManager.ReloadConfig();
+            LoadData();
             Toast.Show("天龄自动切换已关闭");
         }
 
@@ -235,6 +237,7 @@ namespace Deodorization.Wigdets
             }
             PrilaNia.ConfigData.UpdateValue("STAGE_AGE_AUTO_INC", "True");
             StageManager.ReloadConfig();
+            LoadData();
             Toast.Show("天龄每日递增已开启");
         }
 
@@ -246,6 +249,7 @@ namespace Deodorization.Wigdets
             }
             PrilaNia.ConfigData.UpdateValue("STAGE_AGE_AUTO_INC", "False");
             StageManager.ReloadConfig();
+            LoadData();
             Toast.Show("天龄每日递增已关闭");
         }
 
