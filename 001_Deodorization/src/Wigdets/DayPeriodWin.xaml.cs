@@ -41,9 +41,12 @@ namespace Deodorization.Wigdets
                 // Splits the window at its midpoint, for example 08:00 to 22:30 gives 480 and
                 // 1350, so mid is 915, which is 15:15.
                 int mid = (a + b) / 2;
-                // When the end is at or before the start, the window wraps past midnight, so the
+                // Equal start and end mean the whole day, which Validate splits from 00:00, so
+                // the plan is 00:00 to 12:00 and 12:00 to 00:00.
+                if (a == b) { bStart = bEnd = "00:00"; mid = 720; }
+                // When the end is before the start, the window wraps past midnight, so the
                 // split is the start plus 12 hours, for example 22:00 gives 600, which is 10:00.
-                if (b <= a) mid = (a + 720) % 1440; // 跨零点窗从中点近似
+                else if (b < a) mid = (a + 720) % 1440; // 跨零点窗从中点近似
                 // 喷淋参数未配置或小于 1 时使用默认 60
                 int sprRun; int.TryParse(ConfigData.GetOne("SPRINKLER_RUN"), out sprRun);
                 int sprGap; int.TryParse(ConfigData.GetOne("SPRINKLER_GAP"), out sprGap);
