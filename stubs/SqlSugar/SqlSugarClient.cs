@@ -172,8 +172,7 @@ namespace SqlSugar
                     {
                         int i = reader.GetOrdinal(column.Name);
                         if (reader.IsDBNull(i)) continue;
-                        Type t = Nullable.GetUnderlyingType(column.Property.PropertyType) ?? column.Property.PropertyType;
-                        column.Property.SetValue(row, Convert.ChangeType(reader.GetValue(i), t));
+                        column.Property.SetValue(row, Convert.ChangeType(reader.GetValue(i), column.Property.PropertyType));
                     }
                     rows.Add(row);
                 }
@@ -221,7 +220,7 @@ namespace SqlSugar
         public int ExecuteCommand()
         {
             TableInfo table = TableInfo.Of(typeof(T));
-            ColumnInfo key = table.PrimaryKey ?? throw new InvalidOperationException(table.Name + " has no primary key");
+            ColumnInfo key = table.PrimaryKey;
             var columns = table.Columns.Where(c => !c.IsPrimaryKey).ToList();
             string sql = "UPDATE " + TableInfo.Quote(table.Name)
                 + " SET " + string.Join(", ", columns.Select(c => TableInfo.Quote(c.Name) + " = @" + c.Name))

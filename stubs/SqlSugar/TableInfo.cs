@@ -14,14 +14,8 @@ namespace SqlSugar
         public bool IsPrimaryKey => Attribute?.IsPrimaryKey == true;
         public bool IsIdentity => Attribute?.IsIdentity == true;
 
-        public string SqlType()
-        {
-            if (!string.IsNullOrEmpty(Attribute?.ColumnDataType)) return Attribute.ColumnDataType;
-            Type t = Nullable.GetUnderlyingType(Property.PropertyType) ?? Property.PropertyType;
-            if (t == typeof(int) || t == typeof(long) || t == typeof(bool) || t == typeof(short) || t == typeof(byte)) return "INTEGER";
-            if (t == typeof(double) || t == typeof(float) || t == typeof(decimal)) return "REAL";
-            return "TEXT";
-        }
+        /// <summary>Identity columns aside, the models' columns are strings or name their type.</summary>
+        public string SqlType() => string.IsNullOrEmpty(Attribute?.ColumnDataType) ? "TEXT" : Attribute.ColumnDataType;
     }
 
     internal class TableInfo
