@@ -181,15 +181,29 @@ namespace SqlSugar
         }
     }
 
-    public class Insertable<T> where T : class, new()
+    /// <summary>Runs one statement for each row, with the row's column values as its parameters.</summary>
+    public abstract class RowCommand<T> where T : class, new()
     {
         readonly SqlSugarClient mDb;
         readonly List<T> mRows;
 
-        internal Insertable(SqlSugarClient db, List<T> rows)
+        internal RowCommand(SqlSugarClient db, List<T> rows)
         {
             mDb = db;
             mRows = rows;
+        }
+
+        internal int Execute(string sql, List<ColumnInfo> columns)
+        {
+            return mDb.Execute(mRows.Select(row => (sql, columns
+                .Select(c => new KeyValuePair<string, object>("@" + c.Name, c.Property.GetValue(row))).ToList())));
+        }
+    }
+
+    public class Insertable<T> : RowCommand<T> where T : class, new()
+    {
+        internal Insertable(SqlSugarClient db, List<T> rows) : base(db, rows)
+        {
         }
 
         /// <summary>Inserts every row; identity columns are left to SQLite.</summary>
@@ -200,20 +214,14 @@ namespace SqlSugar
             string sql = "INSERT INTO " + TableInfo.Quote(table.Name)
                 + " (" + string.Join(", ", columns.Select(c => TableInfo.Quote(c.Name))) + ")"
                 + " VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")";
-            return mDb.Execute(mRows.Select(row => (sql, columns
-                .Select(c => new KeyValuePair<string, object>("@" + c.Name, c.Property.GetValue(row))).ToList())));
+            return Execute(sql, columns);
         }
     }
 
-    public class Updateable<T> where T : class, new()
+    public class Updateable<T> : RowCommand<T> where T : class, new()
     {
-        readonly SqlSugarClient mDb;
-        readonly List<T> mRows;
-
-        internal Updateable(SqlSugarClient db, List<T> rows)
+        internal Updateable(SqlSugarClient db, List<T> rows) : base(db, rows)
         {
-            mDb = db;
-            mRows = rows;
         }
 
         /// <summary>Updates each row's other columns by its primary key; rows not in the table change nothing.</summary>
@@ -225,8 +233,7 @@ namespace SqlSugar
             string sql = "UPDATE " + TableInfo.Quote(table.Name)
                 + " SET " + string.Join(", ", columns.Select(c => TableInfo.Quote(c.Name) + " = @" + c.Name))
                 + " WHERE " + TableInfo.Quote(key.Name) + " = @" + key.Name;
-            return mDb.Execute(mRows.Select(row => (sql, table.Columns
-                .Select(c => new KeyValuePair<string, object>("@" + c.Name, c.Property.GetValue(row))).ToList())));
+            return Execute(sql, table.Columns);
         }
     }
 }
