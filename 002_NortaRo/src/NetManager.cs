@@ -237,19 +237,18 @@ namespace NortaRo
             var nh3 = DeviceManager.GetNh3();
             lock (nh3)
             {
-                addNh3(sample, "NH3One", DeviceManager.IsNh3One, 1);
-                addNh3(sample, "NH3Two", DeviceManager.IsNh3Two, 2);
-                addNh3(sample, "NH3Three", DeviceManager.IsNh3Three, 3);
-                addNh3(sample, "NH3Four", DeviceManager.IsNh3Four, 4);
+                addNh3(sample, nh3, "NH3One", DeviceManager.IsNh3One, 1);
+                addNh3(sample, nh3, "NH3Two", DeviceManager.IsNh3Two, 2);
+                addNh3(sample, nh3, "NH3Three", DeviceManager.IsNh3Three, 3);
+                addNh3(sample, nh3, "NH3Four", DeviceManager.IsNh3Four, 4);
             }
             sample["IsBlowing"] = CtrlManager.IsBlowing;
             SampleData.ToAdd(sample.ToString(Formatting.None));
             return sample;
         }
 
-        private static void addNh3(JObject sample, string name, bool enabled, int addr)
+        private static void addNh3(JObject sample, ZenroRel.SensorModule nh3, string name, bool enabled, int addr)
         {
-            var nh3 = DeviceManager.GetNh3();
             if (enabled && nh3.Fault.ContainsKey(addr) && !nh3.Fault[addr])
             {
                 sample[name] = nh3.Value[addr];
@@ -280,7 +279,7 @@ namespace NortaRo
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ServerUrl + path);
                 request.Timeout = REQUEST_TIMEOUT;
-                request.UserAgent = "Deodorization/V1.20.2";
+                request.UserAgent = "Deodorization/V" + UpdateManager.CurrentVersion;
                 if (body != null)
                 {
                     byte[] data = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
