@@ -21,7 +21,7 @@ namespace Deodorization.Tests
         {
             DataManager.InitDatabase();
 
-            var config = TestDb.Config();
+            var config = ConfigData.GetAll();
             var notSeeded = new[] { ConfigData.UPGRADE_V16_FAIL_COUNT, ConfigData.SERVER_URL };
             var keys = typeof(ConfigData).GetFields(BindingFlags.Public | BindingFlags.Static)
                 .Where(f => f.IsLiteral).Select(f => (string)f.GetValue(null)).Except(notSeeded);
@@ -33,7 +33,7 @@ namespace Deodorization.Tests
 
             // A second start finds the file and changes nothing.
             DataManager.InitDatabase();
-            Assert.Equal(config, TestDb.Config());
+            Assert.Equal(config, ConfigData.GetAll());
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace Deodorization.Tests
 
             DataManager.InitDatabase();
 
-            var config = TestDb.Config();
+            var config = ConfigData.GetAll();
             Assert.Equal("18", config["DB_VERSION"]);
             foreach (var kv in v5.Where(kv => kv.Key != "DB_VERSION"))
             {

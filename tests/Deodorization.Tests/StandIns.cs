@@ -86,7 +86,5 @@ namespace Deodorization.Tests
             DataManager.ConnectString = "Data Source = " + file + "; Version=3;";
             return file;
         }
-
-        public static Dictionary<string, object> Config() => ConfigData.GetAll();
     }
 }
