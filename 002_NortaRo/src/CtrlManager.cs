@@ -221,6 +221,12 @@ namespace NortaRo
         private static bool mSprinklerForcedClosed = false;
 
         /// <summary>
+        /// Set once a stop has closed the pump and booked the dose, so a retry of the valve step
+        /// books nothing again; cleared when the valves switch or the pump opens.
+        /// </summary>
+        private static bool mDosingPumpClosed = false;
+
+        /// <summary>
         /// The stop flag is checked before each tick. Without a key, no relay logic runs. The inner
         /// try lets waterTask and sprinklerTask still run when conveying, air or dosing throws.
         /// </summary>
@@ -331,6 +337,8 @@ namespace NortaRo
                     if (DeviceManager.GetCtrl().OpenNum(NUM_BLOWING) && DeviceManager.GetCtrl().OpenNum(NUM_STIR))
                     {
                         mDosingUseTime = DateTime.Now;
+                        // A new run replaces any stop still being retried.
+                        mToStopBlowing = false;
                         IsBlowing = true;
                         IsBlowingPause = false;
                         mBlowingStartTime = DateTime.Now;
@@ -625,6 +633,7 @@ namespace NortaRo
                                 DeviceManager.GetCtrl().CloseNum(NUM_DOSING_CLOSE) &&
                                 DeviceManager.GetCtrl().OpenNum(NUM_DOSING))
                             {
+                                mDosingPumpClosed = false;
                                 mDosingStep = DOSING_STEP_WORK;
                                 mToDosing = false;
                                 if (AutoDosing)
@@ -648,8 +657,9 @@ namespace NortaRo
                 {
                     if (mDosingStep == DOSING_STEP_WORK || mDosingStep == DOSING_STEP_START)
                     {
-                        if (DeviceManager.GetCtrl().CloseNum(NUM_DOSING))
+                        if (!mDosingPumpClosed && DeviceManager.GetCtrl().CloseNum(NUM_DOSING))
                         {
+                            mDosingPumpClosed = true;
                             if (AutoDosing)
                             {
                                 // The supply count stops at 0. Every auto stop made while it is 0
@@ -676,6 +686,7 @@ namespace NortaRo
 
                         if (DeviceManager.GetCtrl().CloseNum(NUM_DOSING_OPEN) && DeviceManager.GetCtrl().OpenNum(NUM_DOSING_CLOSE))
                         {
+                            mDosingPumpClosed = false;
                             mDosingNext = DateTime.Now.AddSeconds(mDosingSwitchTime);
                             mDosingStep = DOSING_STEP_SWITCH;
                         }
@@ -968,6 +979,7 @@ namespace NortaRo
 
         public static void Start()
         {
+            mToStop = false;
             if (!mIsRun)
             {
                 mIsRun = true;
@@ -1033,12 +1045,13 @@ namespace NortaRo
                 return "";
             }
 
-            mToStartBlowing = true;
             BlowingMinute = minute;
             BlowingType = blowingType;
             BlowingGap = blowingGap;
             BlowingReachTime = DateTime.Now.AddMinutes(BlowingMinute);
             IsBlowingGap = false;
+            // Set last, so the background tick sees the run's values with the flag.
+            mToStartBlowing = true;
             return string.Empty;
         }
 

@@ -97,7 +97,9 @@ namespace NortaRo
                     mEnabled = false;
                 }
 
-                mCurrentPeriodIndex = FindPeriodIndex(DateTime.Now);
+                // No period counts as applied yet, so the timer commits the one in force on its
+                // next tick.
+                mCurrentPeriodIndex = -1;
             }
         }
 
@@ -401,7 +403,7 @@ namespace NortaRo
                         double m = StageCalculator.GetMultiplier(pig);
                         dosing = stage != null
                             ? StageCalculator.GetActualDosingUse(stage.DosingUse, m)
-                            : 120;
+                            : CtrlManager.ActiveParams.DosingUse;
                         spOpen = stage != null && stage.SprinklerEnabled && CtrlManager.IsSprinklerOn;
                     }
                     else

@@ -32,7 +32,7 @@ namespace NortaRo {
 
         /// <summary>投料实际上限（秒）= 标准上限 × 系数，四舍五入</summary>
         public static int GetActualDosingTop(int stdTop, double multiplier) {
-            return Math.Max(1, (int)Math.Round(stdTop * multiplier, 0));
+            return Math.Max(1, (int)Math.Round(stdTop * multiplier, 0, MidpointRounding.AwayFromZero));
         }
 
         /// <summary>投料实际单次时间（秒）= 标准单次时间 × 系数，向上取整</summary>
@@ -45,15 +45,15 @@ namespace NortaRo {
             if (stdRun <= 0) return 0;
             // A configured run never rounds down to 0. For example, 1 minute at 0.1 gives 0.1,
             // which is lifted to 1.
-            return Math.Max(1, (int)Math.Round(stdRun * multiplier, 0));
+            return Math.Max(1, (int)Math.Round(stdRun * multiplier, 0, MidpointRounding.AwayFromZero));
         }
 
         /// <summary>喷淋实际间隔（分钟）= 标准间隔 ÷ 系数，向下取整；0=未启用则返回0</summary>
         public static int GetActualSprinklerGap(int stdGap, double multiplier) {
             if (stdGap <= 0) return 0;
-            // The result has no lower clamp of 1. Any positive standard gap at a multiplier of 1.5
-            // or less still gives at least 1.
-            return (int)Math.Floor(stdGap / Math.Max(multiplier, 0.1));
+            // A configured gap never floors to 0, which would mean running without a pause. For
+            // example, 1 minute at 1.5 gives 0.67, which is lifted to 1.
+            return Math.Max(1, (int)Math.Floor(stdGap / Math.Max(multiplier, 0.1)));
         }
     }
 }

@@ -142,6 +142,8 @@ namespace Deodorization.Tests
             Assert.Equal(3, StageCalculator.GetActualBlowingGap(5, 1.5));
             Assert.Equal(1, StageCalculator.GetActualSprinklerRun(1, 0.1));
             Assert.Equal(0, StageCalculator.GetActualSprinklerGap(0, 1.0));
+            // A configured gap never floors to 0, which would mean running without a pause.
+            Assert.Equal(1, StageCalculator.GetActualSprinklerGap(1, 1.5));
         }
 
         [Fact]
@@ -202,6 +204,12 @@ namespace Deodorization.Tests
             };
             DayPeriodManager.Start();
 
+            // Enabled in the stored config and reloaded: the next tick commits the period in force.
+            ConfigData.UpdateValue("DAY_PERIOD_DATA", JsonConvert.SerializeObject(periods));
+            ConfigData.UpdateValue("DAY_PERIOD_ENABLED", "True");
+            DayPeriodManager.ReloadConfig();
+            Assert.True(Wait.Until(() => CtrlManager.ActiveParams.BlowingTime == 5 && CtrlManager.ActiveParams.BlowingGap == 3, 3000));
+
             // Stage mode off: the values as entered.
             Assert.True(DayPeriodManager.Save(true, periods, out string error), error);
             Assert.Equal(0, DayPeriodManager.CurrentPeriodIndex);
@@ -219,7 +227,8 @@ namespace Deodorization.Tests
             Assert.True(Wait.Until(() => DateTime.Now >= boundary.AddSeconds(3), 200000));
             p = CtrlManager.ActiveParams;
             Assert.Equal(1, DayPeriodManager.CurrentPeriodIndex);
-            Assert.Equal((12, 1, 22, 135, 30), (p.BlowingTime, p.BlowingGap, p.DosingTop, p.SprinklerRun, p.SprinklerGap));
+            // 15 s x 1.5 = 22.5 rounds half up to 23.
+            Assert.Equal((12, 1, 23, 135, 30), (p.BlowingTime, p.BlowingGap, p.DosingTop, p.SprinklerRun, p.SprinklerGap));
             Settle();
         }
     }

@@ -234,6 +234,12 @@ namespace Deodorization.Tests
             Thread.Sleep(2500);
             Assert.False(DeviceManager.GetCtrl().IsConnect);
             Assert.Equal(samples, SampleData.GetList(DateTime.Today, DateTime.Now.AddDays(1)).Count);
+
+            // The controller's loop starts again after a stop.
+            CtrlManager.Start();
+            Thread.Sleep(1000);
+            Assert.True(CtrlManager.IsRun());
+            CtrlManager.Stop();
         }
     }
 }
