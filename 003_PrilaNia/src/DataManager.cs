@@ -212,8 +212,7 @@ namespace PrilaNia
                     // fresh database.
                     ConfigData.AddOne(ConfigData.STAGE_DATA, defaultStages);
 
-                    // UpdateValue changes no rows if this key was never inserted, and nothing here
-                    // inserts it, so the counter write may have no effect.
+                    // The counter exists only after a failed try; this resets it.
                     ConfigData.UpdateValue(ConfigData.UPGRADE_V16_FAIL_COUNT, "0");
                     // Written as 16 before later steps run; the final block below still brings it
                     // to VERSON_NO.
@@ -222,11 +221,13 @@ namespace PrilaNia
                 }
                 catch (Exception ex)
                 {
-                    // Execution continues to the later steps and the final version write, so
-                    // version becomes VERSON_NO and v16 is not retried on the next start.
+                    // The later steps and the version write wait, so the next start tries v16 again
+                    // until it has failed three times.
                     failCount++;
+                    ConfigData.AddOne(ConfigData.UPGRADE_V16_FAIL_COUNT, "0");
                     ConfigData.UpdateValue(ConfigData.UPGRADE_V16_FAIL_COUNT, failCount.ToString());
                     LogData.ToAdd($"数据库升级v16失败（第{failCount}次）: {ex.Message}");
+                    return;
                 }
             }
 

@@ -49,6 +49,13 @@ namespace Deodorization.Tests
             };
             foreach (var kv in v5) ConfigData.AddOne(kv.Key, kv.Value);
 
+            // A v16 write that fails leaves the version, so the next start tries v16 again.
+            Sql("CREATE TRIGGER fail_v16 BEFORE INSERT ON config WHEN NEW.Key = 'MANUAL_BLOWING_TIME' BEGIN SELECT RAISE(ABORT, 'write failed'); END");
+            DataManager.InitDatabase();
+            Assert.Equal("5", ConfigData.GetOne("DB_VERSION"));
+            Assert.Equal("1", ConfigData.GetOne(ConfigData.UPGRADE_V16_FAIL_COUNT));
+            Sql("DROP TRIGGER fail_v16");
+
             DataManager.InitDatabase();
 
             var config = ConfigData.GetAll();
@@ -74,6 +81,17 @@ namespace Deodorization.Tests
             var stages = Newtonsoft.Json.Linq.JArray.Parse((string)config["STAGE_DATA"]);
             Assert.Equal(new[] { "保育前期", "保育后期", "育肥前期", "育肥后期" }, stages.Select(s => (string)s["Name"]));
             Assert.Contains(DataManager.GetDb().Queryable<LogModel>().ToList(), l => l.Text.Contains("v16"));
+        }
+
+        static void Sql(string sql)
+        {
+            using (var conn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + DataManager.Filename))
+            using (var cmd = conn.CreateCommand())
+            {
+                conn.Open();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
         }
 
         [Fact]
