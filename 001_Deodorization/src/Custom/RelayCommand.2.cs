@@ -32,7 +32,8 @@ namespace Deodorization.Custom
 
         public void Execute(object parameter)
         {
-            this._execute((T)parameter);
+            // Converted as CanExecute converts it, so text from markup reaches a numeric T.
+            this._execute(parameter is T value ? value : (T)Convert.ChangeType(parameter, typeof(T)));
         }
     }
 }

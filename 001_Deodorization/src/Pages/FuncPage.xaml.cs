@@ -57,6 +57,8 @@ namespace Deodorization.Pages
             {
                 // Loaded creates a fresh timer each time it runs, and this stops the latest one.
                 mTimer?.Stop();
+                // The next Loaded selects the stored ports again without writing them back.
+                mHasWork = false;
             };
             vSampleChart.Click += (w, t) =>
             {
@@ -91,7 +93,8 @@ namespace Deodorization.Pages
                     }
                 }
                 catch (Exception)
-                {                   
+                {
+                    TtUI.Toast.Show("查询失败");
                 }
                 ((UIElement)w).IsEnabled = true;
             };
@@ -118,6 +121,7 @@ namespace Deodorization.Pages
                 }
                 catch (Exception)
                 {
+                    TtUI.Toast.Show("查询失败");
                 }
                 ((UIElement)w).IsEnabled = true;
             };
@@ -126,8 +130,8 @@ namespace Deodorization.Pages
                 try
                 {
                     // The current address is read from vNh3Addr and the new one from vNh3NewAddr.
-                    // vNh3Addr is not updated after success. Empty or non-numeric text throws, and
-                    // nothing is shown.
+                    // vNh3Addr is not updated after success. Empty or non-numeric text throws and
+                    // shows the failure.
                     if(NortaRo.DeviceManager.GetNh3().SetAddr(int.Parse(vNh3Addr.Text), int.Parse(vNh3NewAddr.Text)))
                     {
                         TtUI.Toast.Show("设置成功");
@@ -139,6 +143,7 @@ namespace Deodorization.Pages
                 }
                 catch (Exception)
                 {
+                    TtUI.Toast.Show("设置失败");
                 }
             };
             vCtrlCom.DropDownOpened += (w, t) => {
@@ -154,7 +159,7 @@ namespace Deodorization.Pages
             {
                 try
                 {
-                    // mHasWork is false until the end of the first Loaded pass, so the
+                    // mHasWork is false until the end of each Loaded pass, so the
                     // SelectedValue assignments made while loading do not write CTRL_COM or call
                     // UpdateCom.
                     if (mHasWork)
@@ -167,8 +172,9 @@ namespace Deodorization.Pages
                         NortaRo.DeviceManager.UpdateCom();
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    TtUI.Toast.Show(e.Message);
                 }
             };
             vCollectorCom.DropDownOpened += (w, t) => {
@@ -191,8 +197,9 @@ namespace Deodorization.Pages
                         NortaRo.DeviceManager.UpdateCom();
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    TtUI.Toast.Show(e.Message);
                 }
             };
             //重新注册
@@ -225,8 +232,9 @@ namespace Deodorization.Pages
                     {
                         System.Diagnostics.Process.Start(AppDomain.CurrentDomain.BaseDirectory + "remote.exe");
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        TtUI.Toast.Show(e.Message);
                     }
                 }
                 catch (Exception)

@@ -121,7 +121,7 @@ namespace Deodorization.Pages
                 {
 
                     // The button is disabled during the call. It is re-enabled after it even on an
-                    // exception, because the catch swallows errors silently.
+                    // exception, whose message is shown.
                     vDosing.IsEnabled = false;
                     // A non-empty result is a message for the user. Null or empty means nothing to
                     // show.
@@ -134,6 +134,7 @@ namespace Deodorization.Pages
                 }
                 catch (Exception err)
                 {
+                    Toast.Show(err.Message);
                 }
                 vDosing.IsEnabled = true;
             };
@@ -171,7 +172,7 @@ namespace Deodorization.Pages
                     else
                     {
                         // The arguments are minutes, the vBlowNum index, then gap minutes, all
-                        // parsed from the button text. A parse failure ends in the empty catch.
+                        // parsed from the button text. A parse failure shows its message.
                         string str = CtrlManager.StartBlowing(int.Parse(vBlowingMinute.Content.ToString()), vBlowNum.SelectedIndex, int.Parse(vBlowingGap.Content.ToString()));
                         if (!string.IsNullOrEmpty(str))
                         {
@@ -183,7 +184,7 @@ namespace Deodorization.Pages
                 }
                 catch (Exception err)
                 {
-                   
+                    Toast.Show(err.Message);
                 }
             };
             vAutoDosing.Click += (w, t) =>
@@ -315,11 +316,11 @@ namespace Deodorization.Pages
                         isShow = true;
                     }
                     // A countdown is shown for the active and gap phases only. A pause shows
-                    // 00:00:00. The hh format shows only the hours part, so 25 h remaining reads
-                    // 01:00:00.
+                    // 00:00:00. Whole days count as hours, so 25 h remaining reads 25:00:00.
                     if (isShow && DateTime.Now < CtrlManager.BlowingReachTime)
                     {
-                        this.vCountDown.Text = (CtrlManager.BlowingReachTime - DateTime.Now).ToString(@"hh\:mm\:ss");
+                        TimeSpan left = CtrlManager.BlowingReachTime - DateTime.Now;
+                        this.vCountDown.Text = ((int)left.TotalHours).ToString("00") + left.ToString(@"\:mm\:ss");
                     }
                     else
                     {
@@ -554,15 +555,20 @@ namespace Deodorization.Pages
                         vStageTag.Text = $"🐖 {stage.Name} ×{mult:F1}";
                         vStageTagBox.Visibility = Visibility.Visible;
                     }
+                    else
+                    {
+                        vStageTag.Text = string.Empty;
+                    }
                     vStagePigCount.Text = $"数量:{StageManager.PigCount}";
                     vStagePigAge.Text = $"天龄:{StageManager.PigAge}";
                 }
                 else
                 {
                     this.vMainRow.Height = new GridLength(400);
-                    vBlowingMinute.IsEnabled = true;
-                    vBlowingGap.IsEnabled = true;
-                    vBlowNum.IsEnabled = true;
+                    // Blowing parameters stay locked while blowing runs.
+                    vBlowingMinute.IsEnabled = !CtrlManager.IsBlowing;
+                    vBlowingGap.IsEnabled = !CtrlManager.IsBlowing;
+                    vBlowNum.IsEnabled = !CtrlManager.IsBlowing;
                     vBlowingStart.IsEnabled = true;
                     vBlowingEnd.IsEnabled = true;
                     vBlowing.IsEnabled = true;
@@ -584,9 +590,8 @@ namespace Deodorization.Pages
                     {
                         var p = periods[idx];
                         string pText = $"⏱ {p.Name ?? "时段"} {p.Start}-{p.End}";
-                        // Appending depends on the stage block above having rewritten
-                        // vStageTag.Text earlier in this same tick. Otherwise the text would keep
-                        // growing.
+                        // The stage block above rewrites or clears vStageTag.Text earlier in this
+                        // same tick, so the period text is appended only once.
                         if (StageManager.IsEnabled && !string.IsNullOrEmpty(vStageTag.Text))
                         {
                             vStageTag.Text = vStageTag.Text + " | " + pText;

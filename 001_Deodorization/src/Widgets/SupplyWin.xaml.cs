@@ -26,8 +26,9 @@ namespace Deodorization.Widgets
                     NortaRo.CtrlManager.UpdateDosing();
                     Close(); 
                 }
-                catch (Exception )
+                catch (Exception e)
                 {
+                    TtUI.Toast.Show(e.Message);
                 }
             };
             vNo.Click += (w, t) => { Close(); };

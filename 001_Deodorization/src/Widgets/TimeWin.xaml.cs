@@ -42,7 +42,7 @@ namespace Deodorization.Widgets
                 }
                 catch (Exception e)
                 {
-
+                    Toast.Show(e.Message);
                 }
             };
 

@@ -45,8 +45,9 @@ namespace Deodorization.Wigdets
                 // the plan is 00:00 to 12:00 and 12:00 to 00:00.
                 if (a == b) { bStart = bEnd = "00:00"; mid = 720; }
                 // When the end is before the start, the window wraps past midnight, so the
-                // split is the start plus 12 hours, for example 22:00 gives 600, which is 10:00.
-                else if (b < a) mid = (a + 720) % 1440; // 跨零点窗从中点近似
+                // split is the midpoint counted across midnight, for example 22:00 to 06:00 gives
+                // 120, which is 02:00.
+                else if (b < a) mid = (a + b + 1440) / 2 % 1440; // 跨零点窗取中点
                 // 喷淋参数未配置或小于 1 时使用默认 60
                 int sprRun; int.TryParse(ConfigData.GetOne("SPRINKLER_RUN"), out sprRun);
                 int sprGap; int.TryParse(ConfigData.GetOne("SPRINKLER_GAP"), out sprGap);

@@ -44,11 +44,12 @@ namespace Deodorization.Wigdets
             barcodeWriter.Format = BarcodeFormat.QR_CODE;
             barcodeWriter.Options = options;
             var bitmap = barcodeWriter.Write(content);
-            // The BitmapSource is built from the handle, which is then deleted at once. Without
-            // DeleteObject, each opening would leave a GDI handle behind.
+            // The BitmapSource is built from the handle, which is then deleted at once, and the
+            // bitmap disposed. Otherwise each opening would leave a GDI handle behind.
             var hBitmap = bitmap.GetHbitmap();
             var bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             DeleteObject(hBitmap);
+            bitmap.Dispose();
             return bitmapSource;
         }
     }

@@ -172,6 +172,7 @@ namespace Deodorization.Wigdets
             }
             catch (Exception)
             {
+                TtUI.Toast.Show("查询失败");
             }
         }
     }
