@@ -154,7 +154,7 @@ namespace Deodorization.Pages
                 }
                 catch (Exception err)
                 {
-
+                    Toast.Show(err.Message);
                 }
                 vWater.IsEnabled = true;
             };
