@@ -445,9 +445,9 @@ namespace NortaRo
             // Only the exact string "True" turns on inversion.
             bool revert = ConfigData.GetOne("WATER_LEVEL_INVERT") == "True";
             // true 最高
-            WaterHigh = revert ? !DeviceManager.GetCtrl().GetInputStatus(2) : DeviceManager.GetCtrl().GetInputStatus(2);
+            WaterHigh = revert ? !DeviceManager.GetCtrl().GetInputStatus(INPUT_HIGH) : DeviceManager.GetCtrl().GetInputStatus(INPUT_HIGH);
             // 最低
-            WaterLow = revert ? !DeviceManager.GetCtrl().GetInputStatus(1) : DeviceManager.GetCtrl().GetInputStatus(1);
+            WaterLow = revert ? !DeviceManager.GetCtrl().GetInputStatus(INPUT_LOW) : DeviceManager.GetCtrl().GetInputStatus(INPUT_LOW);
 
             if (AutoWater)
             {

@@ -18,7 +18,7 @@ namespace ZenroRel
         public const int ADDR = 1;
         public const int NUM = 48;
         /// <summary>
-        /// Not used in this class. QueryInput reads a literal 8.
+        /// The number of input channels that QueryInput reads.
         /// </summary>
         public const ushort INPUT = 8;
 
@@ -260,9 +260,9 @@ namespace ZenroRel
                 {
                     try
                     {
-                        var data = mMaster.ReadInputRegisters(ADDR, 0, 8);
+                        var data = mMaster.ReadInputRegisters(ADDR, 0, INPUT);
 
-                        for (int i = 0; i < 8; i++)
+                        for (int i = 0; i < INPUT; i++)
                         {
                             mInputStatus[i + 1] = data[i] == 1;
                         }

@@ -151,9 +151,9 @@ namespace Deodorization.Wigdets
         private void vAdd_Click(object sender, RoutedEventArgs e)
         {
             // At most 3 periods; vOk_Click needs at least 2 when the feature is enabled.
-            if (mPeriods.Count >= 3)
+            if (mPeriods.Count >= DayPeriodManager.MAX_PERIODS)
             {
-                Toast.Show(string.Format("最多 {0} 段", 3));
+                Toast.Show(string.Format("最多 {0} 段", DayPeriodManager.MAX_PERIODS));
                 return;
             }
             var win = new DayPeriodEditWin(null);
@@ -195,9 +195,9 @@ namespace Deodorization.Wigdets
             bool enabled = vEnabled.IsChecked == true;
             // The count and Validate checks run only when enabling, so a disabled list of any size
             // can still be saved.
-            if (enabled && mPeriods.Count < 2)
+            if (enabled && mPeriods.Count < DayPeriodManager.MIN_PERIODS)
             {
-                Toast.Show(string.Format("启用时至少需要 {0} 段", 2));
+                Toast.Show(string.Format("启用时至少需要 {0} 段", DayPeriodManager.MIN_PERIODS));
                 return;
             }
             if (enabled)
