@@ -49,8 +49,7 @@ namespace Deodorization {
         }
 
         public static bool IsRunning() {
-            Process currentProcess = null;
-            currentProcess = Process.GetCurrentProcess();
+            Process currentProcess = Process.GetCurrentProcess();
             Process[] nProcess = Process.GetProcessesByName(currentProcess.ProcessName);
             foreach(Process p in nProcess) {
                 try {

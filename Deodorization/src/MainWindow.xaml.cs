@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using NortaRo;
-using ZenroRel;
 using Deodorization.Pages;
 using Deodorization.Wigdets;
 
@@ -85,11 +84,11 @@ namespace Deodorization {
 
                     // The connection is checked first. A disconnected controller shows the
                     // connection error even if IsFault is also set.
-                    if(!((Com)DeviceManager.GetCtrl()).IsConnect) {
+                    if(!DeviceManager.GetCtrl().IsConnect) {
                         vMainCtrlError.Visibility = Visibility.Visible;
                         vMainCtrlError.Content = "主控连接错误";
                     }
-                    else if(((Com)DeviceManager.GetCtrl()).IsFault) {
+                    else if(DeviceManager.GetCtrl().IsFault) {
                         vMainCtrlError.Visibility = Visibility.Visible;
                         vMainCtrlError.Content = "主控通讯错误";
                     }

@@ -191,19 +191,18 @@ namespace NortaRo {
                     return;
             }
 
-            double mult2 = StageCalculator.GetMultiplier(pigCount);
-            int actBlow = StageCalculator.GetActualBlowingTime(stage.BlowingTime, mult2);
+            int actBlow = StageCalculator.GetActualBlowingTime(stage.BlowingTime, mult);
             // The sprinkler runs only if the stage enables it and the master switch is on. The
             // stage alone cannot open it.
             bool sprKeep = stage.SprinklerEnabled && CtrlManager.IsSprinklerOn;
 
             var p = new RuntimeParams(
                 actBlow,
-                StageCalculator.GetActualBlowingGap(stage.BlowingGap, mult2),
-                StageCalculator.GetActualDosingTop(stage.DosingTop, mult2),
-                StageCalculator.GetActualDosingUse(stage.DosingUse, mult2),
-                StageCalculator.GetActualSprinklerRun(stage.SprinklerRun, mult2),
-                StageCalculator.GetActualSprinklerGap(stage.SprinklerGap, mult2),
+                StageCalculator.GetActualBlowingGap(stage.BlowingGap, mult),
+                StageCalculator.GetActualDosingTop(stage.DosingTop, mult),
+                StageCalculator.GetActualDosingUse(stage.DosingUse, mult),
+                StageCalculator.GetActualSprinklerRun(stage.SprinklerRun, mult),
+                StageCalculator.GetActualSprinklerGap(stage.SprinklerGap, mult),
                 sprKeep);
 
             // 换批/阶段切换：替换运行态参数
@@ -271,9 +270,7 @@ namespace NortaRo {
             if (index < 0 || index >= mStages.Count) { callback?.Invoke(false, "无效阶段索引"); return; }
             // Each call gets a new version number. Only the latest call invokes its callback, so
             // rapid clicks don't report a stale result.
-            int myVer = Interlocked.Increment(ref mApplyVersion);
-
-            int verAtApply = myVer;
+            int verAtApply = Interlocked.Increment(ref mApplyVersion);
             mCurrentIndex = index;
             // 手动切换阶段后立即启动新周期
             applyStageInternal(mStages[index], mPigCount, true);

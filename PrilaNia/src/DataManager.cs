@@ -30,11 +30,7 @@ namespace PrilaNia
         {
             // Checked before any client is built, since creating the tables below would create the
             // file and hide a first run.
-            bool dbExists = true;
-            if (!File.Exists(Filename))
-            {
-                dbExists = false;
-            }
+            bool dbExists = File.Exists(Filename);
             SqlSugarClient db = new SqlSugarClient(new ConnectionConfig
             {
                 ConnectionString = ConnectString,//连接符字串

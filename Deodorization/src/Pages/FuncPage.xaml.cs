@@ -329,7 +329,7 @@ namespace Deodorization.Pages
                 setKeyboard((UIElement)w,0,0, 200);
             };
 
-            SwitchCommand = new RelayCommand<Control>(new Action<Control>((check) =>
+            SwitchCommand = new RelayCommand<Control>((check) =>
             {
                 try
                 {
@@ -347,7 +347,7 @@ namespace Deodorization.Pages
                 {                    
                 }
                 check.IsEnabled = true;
-            }), null);
+            }, null);
             // The page is its own DataContext so that the switch items' bindings reach SwitchCommand;
             // it is set once the command exists, since the page raises no change notification.
             this.DataContext = this;

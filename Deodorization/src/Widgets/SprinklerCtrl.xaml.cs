@@ -24,14 +24,10 @@ namespace Deodorization.Widgets {
                     // SPRINKLER_RUN and SPRINKLER_GAP are stored in seconds and shown as minutes
                     // plus seconds, e.g. 125 gives 2 and 5.
                     vOpen.IsChecked = CtrlManager.IsSprinklerOpen;
-                    int mRunMinute = CtrlManager.SprinklerRun / 60;
-                    int mRunSecond = CtrlManager.SprinklerRun % 60;
-                    vRunMinute.Content = mRunMinute;
-                    vRun.Content = mRunSecond;
-                    int mGapMinute = CtrlManager.SprinklerGap / 60;
-                    int mGapSecond = CtrlManager.SprinklerGap % 60;
-                    vGapMinute.Content = mGapMinute;
-                    vGap.Content = mGapSecond;
+                    vRunMinute.Content = CtrlManager.SprinklerRun / 60;
+                    vRun.Content = CtrlManager.SprinklerRun % 60;
+                    vGapMinute.Content = CtrlManager.SprinklerGap / 60;
+                    vGap.Content = CtrlManager.SprinklerGap % 60;
                     // While the sprinkler is open, run and pause cannot be edited. The same rule
                     // is applied again after vOpen is clicked.
                     if(vOpen.IsChecked.Value) {

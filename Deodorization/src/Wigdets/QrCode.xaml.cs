@@ -25,7 +25,7 @@ namespace Deodorization.Wigdets
             this.Loaded += (w, t) =>
             {
                 var vUrl = NortaRo.NetManager.GetQrUrl();
-                vQr.Source = CreateQRCode(vUrl, 300, 300); ;
+                vQr.Source = CreateQRCode(vUrl, 300, 300);
             };
         }
         private ImageSource CreateQRCode(string content, int width, int height)

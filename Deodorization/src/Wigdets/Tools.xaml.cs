@@ -137,7 +137,7 @@ namespace Deodorization.Wigdets
                     NumKey num = new NumKey();
                     // The keypad opens at 0 rather than the current value and accepts whole
                     // numbers from 0 to 60.
-                    num.SetNum((double)0);
+                    num.SetNum(0);
                     num.SetPlace(0);
                     num.SetMin(0);
                     num.SetMax(60);
