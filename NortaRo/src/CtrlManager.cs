@@ -356,21 +356,21 @@ namespace NortaRo
             {
                 if (IsBlowing)
                 {
-                    DateTime now3 = DateTime.Now;
+                    DateTime nowTime = DateTime.Now;
 
                     if (!IsBlowingGap)
                     {
                         // The dosing budget is used up by seconds of real conveying, booked in
                         // batches of 10 s or more and floored at 0. Example: 600 with 12 s elapsed
                         // gives 588. Each batch is written to the database.
-                        if ((now3 - mDosingUseTime).TotalSeconds >= 10)
+                        if ((nowTime - mDosingUseTime).TotalSeconds >= 10)
                         {
-                            AutoDosingSurplus -= (int)(now3 - mDosingUseTime).TotalSeconds;
+                            AutoDosingSurplus -= (int)(nowTime - mDosingUseTime).TotalSeconds;
                             if (AutoDosingSurplus < 0)
                             {
                                 AutoDosingSurplus = 0;
                             }
-                            mDosingUseTime = now3;
+                            mDosingUseTime = nowTime;
 
                             // 保存
                             ConfigData.UpdateValue("AUTO_DOSING_SURPLUS", AutoDosingSurplus);
@@ -945,11 +945,11 @@ namespace NortaRo
             BlowingGap = gap > 0 ? gap : 10;
 
             IsSprinklerOpen = bool.Parse(ConfigData.GetOne("SPRINKLER_OPEN"));
-            int.TryParse(ConfigData.GetOne("SPRINKLER_RUN"), out int run);
-            int.TryParse(ConfigData.GetOne("SPRINKLER_GAP"), out int gapp);
+            int.TryParse(ConfigData.GetOne("SPRINKLER_RUN"), out int sprinklerRun);
+            int.TryParse(ConfigData.GetOne("SPRINKLER_GAP"), out int sprinklerGap);
 
-            SprinklerRun = run;
-            SprinklerGap = gapp;
+            SprinklerRun = sprinklerRun;
+            SprinklerGap = sprinklerGap;
             syncActiveParams();
         }
 
@@ -1065,13 +1065,13 @@ namespace NortaRo
             mToStopBlowing = false;
             mToStartBlowing = false;
 
-            bool resp1 = DeviceManager.GetCtrl().CloseNum(NUM_BLOWING);
-            bool resp4 = DeviceManager.GetCtrl().CloseNum(NUM_STIR);
+            bool blowingClosed = DeviceManager.GetCtrl().CloseNum(NUM_BLOWING);
+            bool stirClosed = DeviceManager.GetCtrl().CloseNum(NUM_STIR);
 
             IsBlowing = false;
             IsBlowingGap = false;
             IsBlowingPause = false;
-            if (!resp1 || !resp4)
+            if (!blowingClosed || !stirClosed)
             {
                 mToStopBlowing = true;
                 LogData.ToAdd("输送关闭未完全响应，转后台重试");

@@ -317,27 +317,27 @@ namespace NortaRo
         {
             if (period == null) throw new ArgumentNullException(nameof(period));
 
-            int blowH = period.BlowingTime;
+            int blowTime = period.BlowingTime;
             int blowGap = period.BlowingGap;
-            int dos = period.DosingTop;
-            int spH = period.SprinklerRun;
+            int dosTop = period.DosingTop;
+            int spRun = period.SprinklerRun;
             int spGap = period.SprinklerGap;
             if (stageEnabled)
             {
                 double pigMultiplier = StageCalculator.GetMultiplier(pigCount);
-                blowH = StageCalculator.GetActualBlowingTime(blowH, pigMultiplier);
+                blowTime = StageCalculator.GetActualBlowingTime(blowTime, pigMultiplier);
                 blowGap = StageCalculator.GetActualBlowingGap(blowGap, pigMultiplier);
-                dos = StageCalculator.GetActualDosingTop(dos, pigMultiplier);
-                spH = StageCalculator.GetActualSprinklerRun(spH, pigMultiplier);
+                dosTop = StageCalculator.GetActualDosingTop(dosTop, pigMultiplier);
+                spRun = StageCalculator.GetActualSprinklerRun(spRun, pigMultiplier);
                 spGap = StageCalculator.GetActualSprinklerGap(spGap, pigMultiplier);
             }
 
             return new RuntimeParams(
-                blowingTime: blowH,
+                blowingTime: blowTime,
                 blowingGap: blowGap,
-                dosingTop: dos,
+                dosingTop: dosTop,
                 dosingUse: Math.Max(1, dosingUse),
-                sprinklerRun: spH,
+                sprinklerRun: spRun,
                 sprinklerGap: spGap,
                 sprinklerOpen: sprinklerOpen);
         }
@@ -361,23 +361,23 @@ namespace NortaRo
                 mCurrentPeriodIndex = idx;
             }
 
-            RuntimeParams np = BuildParams(period, pigCount, stageEnabled, dosingUse, sprinklerOpen);
+            RuntimeParams newParams = BuildParams(period, pigCount, stageEnabled, dosingUse, sprinklerOpen);
 
             bool wasBlowing = CtrlManager.IsBlowing;
             bool needStart = forceStart || wasBlowing;
             if (wasBlowing)
                 CtrlManager.StopBlowing();
 
-            CtrlManager.CommitRuntimeParams(np);
+            CtrlManager.CommitRuntimeParams(newParams);
 
-            if (needStart && np.BlowingTime > 0)
+            if (needStart && newParams.BlowingTime > 0)
             {
-                CtrlManager.StartBlowing(np.BlowingTime, 1, np.BlowingGap);
-                LogData.ToAdd($"时间阶段[{period.Name ?? (idx + 1).ToString()}] {period.Start}-{period.End} 系数{period.EffectiveFactor:F2}：输送{np.BlowingTime}min/{np.BlowingGap}min 加药{np.DosingTop}s");
+                CtrlManager.StartBlowing(newParams.BlowingTime, 1, newParams.BlowingGap);
+                LogData.ToAdd($"时间阶段[{period.Name ?? (idx + 1).ToString()}] {period.Start}-{period.End} 系数{period.EffectiveFactor:F2}：输送{newParams.BlowingTime}min/{newParams.BlowingGap}min 加药{newParams.DosingTop}s");
             }
             else
             {
-                LogData.ToAdd($"时间阶段[{period.Name ?? (idx + 1).ToString()}] 系数{period.EffectiveFactor:F2} 参数已提交：输送{np.BlowingTime}min/{np.BlowingGap}min 加药{np.DosingTop}s");
+                LogData.ToAdd($"时间阶段[{period.Name ?? (idx + 1).ToString()}] 系数{period.EffectiveFactor:F2} 参数已提交：输送{newParams.BlowingTime}min/{newParams.BlowingGap}min 加药{newParams.DosingTop}s");
             }
 
             return true;

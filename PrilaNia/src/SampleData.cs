@@ -33,11 +33,11 @@ namespace PrilaNia
         {
             // Both ends use the same fixed-width format, so text comparison follows time order;
             // the range includes start and excludes end.
-            string s = start.ToString("yyyy-MM-dd HH:mm:ss");
-            string s2 = end.ToString("yyyy-MM-dd HH:mm:ss");
+            string startText = start.ToString("yyyy-MM-dd HH:mm:ss");
+            string endText = end.ToString("yyyy-MM-dd HH:mm:ss");
             // Parameterized filter on the text Created column; the values are bound, not joined
             // into the SQL.
-            return GetDb().Queryable<SampleModel>().Where("Created>=@start and Created<@end", new { start = s, end = s2 }).ToList();
+            return GetDb().Queryable<SampleModel>().Where("Created>=@start and Created<@end", new { start = startText, end = endText }).ToList();
         }
     }
 }

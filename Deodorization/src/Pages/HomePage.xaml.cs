@@ -45,15 +45,15 @@ namespace Deodorization.Pages
             {
                 // int.Parse throws if a key is missing or not numeric. Nothing in this handler
                 // catches that.
-                Dictionary<string, object> dd = ConfigData.GetByKeys(new List<string> { "BLOWING_TYPE", "BLOWING_TIME", "BLOWING_GAP", "BLOWING_GAP_MIN", "BLOWING_TIME_MAX" });
-                mBlowingGapMin = int.Parse(dd["BLOWING_GAP_MIN"].ToString());
-                mBlowingTimeMax = int.Parse(dd["BLOWING_TIME_MAX"].ToString());
+                Dictionary<string, object> config = ConfigData.GetByKeys(new List<string> { "BLOWING_TYPE", "BLOWING_TIME", "BLOWING_GAP", "BLOWING_GAP_MIN", "BLOWING_TIME_MAX" });
+                mBlowingGapMin = int.Parse(config["BLOWING_GAP_MIN"].ToString());
+                mBlowingTimeMax = int.Parse(config["BLOWING_TIME_MAX"].ToString());
 
-                vBlowingMinute.Content = dd["BLOWING_TIME"].ToString();
+                vBlowingMinute.Content = config["BLOWING_TIME"].ToString();
                 // BLOWING_TYPE is used as an index into the two vBlowNum items, so it must be 0 or
                 // 1. The SelectionChanged handler is already attached and writes the value back.
-                vBlowNum.SelectedIndex = int.Parse(dd["BLOWING_TYPE"].ToString());
-                vBlowingGap.Content = dd["BLOWING_GAP"].ToString();
+                vBlowNum.SelectedIndex = int.Parse(config["BLOWING_TYPE"].ToString());
+                vBlowingGap.Content = config["BLOWING_GAP"].ToString();
 
                 // One refresh before the timer starts, so the page is not blank for the first 200
                 // ms.
@@ -461,11 +461,11 @@ namespace Deodorization.Pages
                 vSprinklerWork.IsChecked = CtrlManager.IsSprinklerOpen && !CtrlManager.IsSprinklerGap && !CtrlManager.IsSprinklerPause;
                 // SprinklerRun is in seconds. 125 gives "2 分 5 秒", 120 hides the seconds part, and
                 // 0 hides both.
-                int na = CtrlManager.SprinklerRun / 60;
-                int nb = CtrlManager.SprinklerRun % 60;
-                vSprinklerRunMinute.Text = na.ToString();
-                vSprinklerRun.Text = nb.ToString();
-                if (na == 0)
+                int runMinute = CtrlManager.SprinklerRun / 60;
+                int runSecond = CtrlManager.SprinklerRun % 60;
+                vSprinklerRunMinute.Text = runMinute.ToString();
+                vSprinklerRun.Text = runSecond.ToString();
+                if (runMinute == 0)
                 {
                     vSprinklerRunM.Visibility = Visibility.Hidden;
                 }
@@ -473,7 +473,7 @@ namespace Deodorization.Pages
                 {
                     vSprinklerRunM.Visibility = Visibility.Visible;
                 }
-                if (nb == 0)
+                if (runSecond == 0)
                 {
                     vSprinklerRunS.Visibility = Visibility.Hidden;
                 }
@@ -484,11 +484,11 @@ namespace Deodorization.Pages
 
 
                 // SprinklerGap is split the same way as SprinklerRun.
-                int sgm = CtrlManager.SprinklerGap / 60;
-                int sg = CtrlManager.SprinklerGap % 60;
-                vSprinklerGapMinute.Text = sgm.ToString();
-                vSprinklerGap.Text = sg.ToString();
-                if (sgm == 0)
+                int gapMinute = CtrlManager.SprinklerGap / 60;
+                int gapSecond = CtrlManager.SprinklerGap % 60;
+                vSprinklerGapMinute.Text = gapMinute.ToString();
+                vSprinklerGap.Text = gapSecond.ToString();
+                if (gapMinute == 0)
                 {
                     vSprinklerGapM.Visibility = Visibility.Hidden;
                 }
@@ -496,7 +496,7 @@ namespace Deodorization.Pages
                 {
                     vSprinklerGapM.Visibility = Visibility.Visible;
                 }
-                if (sg == 0)
+                if (gapSecond == 0)
                 {
                     vSprinklerGapS.Visibility = Visibility.Hidden;
                 }

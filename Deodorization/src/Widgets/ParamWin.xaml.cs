@@ -22,13 +22,13 @@ namespace Deodorization.Widgets {
             this.Loaded += (w, t) => {
                 // All six values are read in one call. The dictionary indexer throws if any key is
                 // missing from the result.
-                Dictionary<string, object> mMain = ConfigData.GetByKeys(new List<string>() { "AUTO_DOSING_TOP", "AUTO_DOSING_USE", "DOSING_SWITCH_TIME", "DOSING_SUPPLY_TIMES", "BLOWING_TIME_MAX", "BLOWING_GAP_MIN" });
-                vAutoDosingTop.Content = mMain["AUTO_DOSING_TOP"].ToString();
-                vAutoDosingUse.Content = mMain["AUTO_DOSING_USE"].ToString();
-                vDosingSwitchTime.Content = mMain["DOSING_SWITCH_TIME"].ToString();
-                vDosingSupplyTimes.Content = mMain["DOSING_SUPPLY_TIMES"].ToString();
-                vBlowingTimeMax.Content = mMain["BLOWING_TIME_MAX"].ToString();
-                vBlowingGapMin.Content = mMain["BLOWING_GAP_MIN"].ToString();
+                Dictionary<string, object> config = ConfigData.GetByKeys(new List<string>() { "AUTO_DOSING_TOP", "AUTO_DOSING_USE", "DOSING_SWITCH_TIME", "DOSING_SUPPLY_TIMES", "BLOWING_TIME_MAX", "BLOWING_GAP_MIN" });
+                vAutoDosingTop.Content = config["AUTO_DOSING_TOP"].ToString();
+                vAutoDosingUse.Content = config["AUTO_DOSING_USE"].ToString();
+                vDosingSwitchTime.Content = config["DOSING_SWITCH_TIME"].ToString();
+                vDosingSupplyTimes.Content = config["DOSING_SUPPLY_TIMES"].ToString();
+                vBlowingTimeMax.Content = config["BLOWING_TIME_MAX"].ToString();
+                vBlowingGapMin.Content = config["BLOWING_GAP_MIN"].ToString();
             };
 
             vDosingSupplyTimes.Click += (w, t) => {
@@ -79,9 +79,9 @@ namespace Deodorization.Widgets {
                     // The value is truncated to int and multiplied by 60. AUTO_DOSING_SURPLUS is
                     // only lowered to this limit, never raised. For example, entering 5 gives 300,
                     // so a surplus of 420 becomes 300 and a surplus of 200 stays.
-                    int mValue = (int)(w) * 60;
-                    if(CtrlManager.AutoDosingSurplus > mValue) {
-                        ConfigData.UpdateValue("AUTO_DOSING_SURPLUS", mValue);
+                    int surplusMax = (int)(w) * 60;
+                    if(CtrlManager.AutoDosingSurplus > surplusMax) {
+                        ConfigData.UpdateValue("AUTO_DOSING_SURPLUS", surplusMax);
                     }
                     CtrlManager.UpdateDosing();
                 }

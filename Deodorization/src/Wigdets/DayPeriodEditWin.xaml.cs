@@ -58,16 +58,16 @@ namespace Deodorization.Wigdets
             int sr; if (!int.TryParse(vSprinklerRun.Text, out sr)) sr = 0;
             int sg; if (!int.TryParse(vSprinklerGap.Text, out sg)) sg = 0;
 
-            bool sAgeEnabled = StageManager.IsEnabled;
-            double mult = sAgeEnabled ? StageCalculator.GetMultiplier(StageManager.PigCount) : 1.0;
-            int a = sAgeEnabled ? StageCalculator.GetActualBlowingTime(bt, mult) : bt;
-            int g = sAgeEnabled ? StageCalculator.GetActualBlowingGap(bg, mult) : bg;
-            int d = sAgeEnabled ? StageCalculator.GetActualDosingTop(dt, mult) : dt;
-            int sr2 = sAgeEnabled ? StageCalculator.GetActualSprinklerRun(sr, mult) : sr;
-            int sg2 = sAgeEnabled ? StageCalculator.GetActualSprinklerGap(sg, mult) : sg;
+            bool stageEnabled = StageManager.IsEnabled;
+            double mult = stageEnabled ? StageCalculator.GetMultiplier(StageManager.PigCount) : 1.0;
+            int blowingTime = stageEnabled ? StageCalculator.GetActualBlowingTime(bt, mult) : bt;
+            int blowingGap = stageEnabled ? StageCalculator.GetActualBlowingGap(bg, mult) : bg;
+            int dosingTop = stageEnabled ? StageCalculator.GetActualDosingTop(dt, mult) : dt;
+            int sprinklerRun = stageEnabled ? StageCalculator.GetActualSprinklerRun(sr, mult) : sr;
+            int sprinklerGap = stageEnabled ? StageCalculator.GetActualSprinklerGap(sg, mult) : sg;
 
             vPreviewText.Text = string.Format("生效（{0}）：开机 {1} min / 间隔 {2} min / 加药 {3} s / 喷淋 {4}s·{5}s",
-                sAgeEnabled ? "阶段倍率" : "绝对值", a, g, d, sr2, sg2);
+                stageEnabled ? "阶段倍率" : "绝对值", blowingTime, blowingGap, dosingTop, sprinklerRun, sprinklerGap);
         }
 
         /// <summary>

@@ -36,18 +36,18 @@ namespace Deodorization.Wigdets
                 string bEnd = ConfigData.GetOne("BLOWING_END");
                 if (string.IsNullOrEmpty(bStart)) bStart = "08:00";
                 if (string.IsNullOrEmpty(bEnd)) bEnd = "22:30";
-                int a = DayPeriod.ParseMinutes(bStart);
-                int b = DayPeriod.ParseMinutes(bEnd);
+                int startMin = DayPeriod.ParseMinutes(bStart);
+                int endMin = DayPeriod.ParseMinutes(bEnd);
                 // Splits the window at its midpoint, for example 08:00 to 22:30 gives 480 and
                 // 1350, so mid is 915, which is 15:15.
-                int mid = (a + b) / 2;
+                int mid = (startMin + endMin) / 2;
                 // Equal start and end mean the whole day, which Validate splits from 00:00, so
                 // the plan is 00:00 to 12:00 and 12:00 to 00:00.
-                if (a == b) { bStart = bEnd = "00:00"; mid = 720; }
+                if (startMin == endMin) { bStart = bEnd = "00:00"; mid = 720; }
                 // When the end is before the start, the window wraps past midnight, so the
                 // split is the midpoint counted across midnight, for example 22:00 to 06:00 gives
                 // 120, which is 02:00.
-                else if (b < a) mid = (a + b + 1440) / 2 % 1440; // 跨零点窗取中点
+                else if (endMin < startMin) mid = (startMin + endMin + 1440) / 2 % 1440; // 跨零点窗取中点
                 // 喷淋参数未配置或小于 1 时使用默认 60
                 int sprRun; int.TryParse(ConfigData.GetOne("SPRINKLER_RUN"), out sprRun);
                 int sprGap; int.TryParse(ConfigData.GetOne("SPRINKLER_GAP"), out sprGap);
@@ -111,21 +111,21 @@ namespace Deodorization.Wigdets
 
         private void UpdatePreview()
         {
-            bool sAgeEnabled = StageManager.IsEnabled;
+            bool stageEnabled = StageManager.IsEnabled;
             // When stages are off the multiplier is 1.0 and the raw values are shown.
-            double mult = sAgeEnabled ? StageCalculator.GetMultiplier(StageManager.PigCount) : 1.0;
+            double mult = stageEnabled ? StageCalculator.GetMultiplier(StageManager.PigCount) : 1.0;
 
             var lines = new List<string>();
             foreach (var p in mPeriods)
             {
-                int a = sAgeEnabled ? StageCalculator.GetActualBlowingTime(p.BlowingTime, mult) : p.BlowingTime;
-                int g = sAgeEnabled ? StageCalculator.GetActualBlowingGap(p.BlowingGap, mult) : p.BlowingGap;
-                int d = sAgeEnabled ? StageCalculator.GetActualDosingTop(p.DosingTop, mult) : p.DosingTop;
+                int blowingTime = stageEnabled ? StageCalculator.GetActualBlowingTime(p.BlowingTime, mult) : p.BlowingTime;
+                int blowingGap = stageEnabled ? StageCalculator.GetActualBlowingGap(p.BlowingGap, mult) : p.BlowingGap;
+                int dosingTop = stageEnabled ? StageCalculator.GetActualDosingTop(p.DosingTop, mult) : p.DosingTop;
                 lines.Add(string.Format("{0} {1}-{2}：开机{3}min/间隔{4}min/加药{5}s",
-                    p.Name ?? "", p.Start, p.End, a, g, d));
+                    p.Name ?? "", p.Start, p.End, blowingTime, blowingGap, dosingTop));
             }
 
-            string mode = sAgeEnabled
+            string mode = stageEnabled
                 ? string.Format("阶段开启，按猪只 {0} 头（×{1:F1}）换算：\n", StageManager.PigCount, mult)
                 : "阶段关闭，使用绝对参数：\n";
             vPreviewText.Text = mode + string.Join("\n", lines);

@@ -118,13 +118,13 @@ namespace Deodorization.Wigdets
                 vX.Separator.Step = TimeSpan.FromMinutes(5).Ticks;
                 vX.MinValue = vStart.Ticks;
                 vX.MaxValue = vEnd.Ticks;
-                var v = SampleData.GetList(vStart, vEnd);
+                var samples = SampleData.GetList(vStart, vEnd);
                 var v0 = new ChartValues<DateTimePoint>();
                 var v1 = new ChartValues<DateTimePoint>();
                 var v2 = new ChartValues<DateTimePoint>();
                 var v3 = new ChartValues<DateTimePoint>();
                 var vD = new ChartValues<DateTimePoint>();
-                foreach (var item in v)
+                foreach (var item in samples)
                 {
                     // A record that fails to parse is skipped and the rest still plot.
                     try
@@ -132,31 +132,31 @@ namespace Deodorization.Wigdets
                         var vJson = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(item.Data);
                         // A missing sensor value becomes -1 and its point is left out. A stored
                         // reading of exactly -1 is dropped as well.
-                        var vN0 = vJson?.Value<double?>("NH3One") ?? -1;
-                        var vN1 = vJson?.Value<double?>("NH3Two") ?? -1;
-                        var vN2 = vJson?.Value<double?>("NH3Three") ?? -1;
-                        var vN3 = vJson?.Value<double?>("NH3Four") ?? -1;
-                        var vB = vJson?.Value<bool?>("IsBlowing") ?? false;
+                        var nh3One = vJson?.Value<double?>("NH3One") ?? -1;
+                        var nh3Two = vJson?.Value<double?>("NH3Two") ?? -1;
+                        var nh3Three = vJson?.Value<double?>("NH3Three") ?? -1;
+                        var nh3Four = vJson?.Value<double?>("NH3Four") ?? -1;
+                        var isBlowing = vJson?.Value<bool?>("IsBlowing") ?? false;
                         var vDateTime = Convert.ToDateTime(item.Created);
-                        if (vN0 != -1)
+                        if (nh3One != -1)
                         {
-                            v0.Add(new DateTimePoint(vDateTime, vN0));
+                            v0.Add(new DateTimePoint(vDateTime, nh3One));
                         }
-                        if (vN1 != -1)
+                        if (nh3Two != -1)
                         {
-                            v1.Add(new DateTimePoint(vDateTime, vN1));
+                            v1.Add(new DateTimePoint(vDateTime, nh3Two));
                         }
-                        if (vN2 != -1)
+                        if (nh3Three != -1)
                         {
-                            v2.Add(new DateTimePoint(vDateTime, vN2));
+                            v2.Add(new DateTimePoint(vDateTime, nh3Three));
                         }
-                        if (vN3 != -1)
+                        if (nh3Four != -1)
                         {
-                            v3.Add(new DateTimePoint(vDateTime, vN3));
+                            v3.Add(new DateTimePoint(vDateTime, nh3Four));
                         }
                         // Blowing state is plotted as 1 for on and 0 for off, with a point for
                         // every record.
-                        vD.Add(new DateTimePoint(vDateTime, vB ? 1 : 0));
+                        vD.Add(new DateTimePoint(vDateTime, isBlowing ? 1 : 0));
                     }
                     catch
                     {

@@ -159,10 +159,10 @@ namespace Deodorization.Wigdets
             }
             // Range checking is delegated; a non-null result is the message to show, and the box
             // is reset to the stored count.
-            string v = DayPeriodManager.ValidatePigCount(num);
-            if (v != null)
+            string error = DayPeriodManager.ValidatePigCount(num);
+            if (error != null)
             {
-                Toast.Show(v);
+                Toast.Show(error);
                 vPigCount.Text = StageManager.PigCount.ToString();
                 return;
             }
