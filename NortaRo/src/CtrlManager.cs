@@ -21,7 +21,7 @@ namespace NortaRo
         /// </summary>
         public static bool WaterLow { get; private set; }
 
-        // Snapshot 快速模式：后台任务读取的无锁参数快照
+        // 后台任务读取的无锁参数快照
         private static volatile RuntimeParams mActiveParams = new RuntimeParams(10, 10, 10, 120, 0, 60, false);
         /// <summary>
         /// Goes up by one on every snapshot swap: here, in sprinklerTask, in StopDevices, in
@@ -748,7 +748,7 @@ namespace NortaRo
 
                     ConfigData.UpdateValue("SPRINKLER_OPEN", false);
                     mToChangeSprink = true;
-                    // B: 同步 openness 字段
+                    // 同步 openness 字段
                     lock (mWriteLock)
                     {
                         mActiveParams = new RuntimeParams(
@@ -832,7 +832,7 @@ namespace NortaRo
                 }
             }
 
-            // Edge 模型: 参数变更边缘触发
+            // 参数变更边缘触发
             if (mToChangeSprink)
             {
                 if (IsSprinklerOpen && !IsSprinklerPause)
@@ -1170,7 +1170,7 @@ namespace NortaRo
             SprinklerRun = int.Parse(ConfigData.GetOne("SPRINKLER_RUN"));
             SprinklerGap = int.Parse(ConfigData.GetOne("SPRINKLER_GAP"));
             mToChangeSprink = true;
-            // B: 同步 openness 字段
+            // 同步 openness 字段
             lock (mWriteLock)
             {
                 mActiveParams = new RuntimeParams(

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 namespace NortaRo
 {
     /// <summary>
-    /// 时间阶段管理器（MODE/04-01，main_loop 无感耦合）。
+    /// 时间阶段管理器（main_loop 无感耦合）。
     /// 独立守护线路，档位切换仅为提交 RuntimeParams，输送 Ctrl 线程不停顿。
     /// </summary>
     public static class DayPeriodManager
