@@ -5,7 +5,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using NortaRo;
 using Deodorization.Pages;
-using Deodorization.Wigdets;
+using Deodorization.Widgets;
 
 namespace Deodorization {
     /// <summary>

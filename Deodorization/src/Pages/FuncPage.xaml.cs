@@ -1,5 +1,5 @@
 using Deodorization.Custom;
-using Deodorization.Wigdets;
+using Deodorization.Widgets;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

@@ -640,7 +640,7 @@ namespace Deodorization.Pages
 
         private void vStageTag_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            Wigdets.StageConfigWin win = new Wigdets.StageConfigWin();
+            Widgets.StageConfigWin win = new Widgets.StageConfigWin();
             win.ShowDialog();
         }
 

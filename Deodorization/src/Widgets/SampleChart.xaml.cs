@@ -8,7 +8,7 @@ using LiveCharts.Defaults;
 using LiveCharts.Helpers;
 using Newtonsoft.Json;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     /// <summary>
     /// SampleChart.xaml 的交互逻辑

@@ -5,7 +5,7 @@ using NortaRo;
 using PrilaNia;
 using TtUI;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     public partial class DayPeriodWin : Window
     {

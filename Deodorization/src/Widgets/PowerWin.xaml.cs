@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     /// <summary>
     /// PowerWin.xaml 的交互逻辑

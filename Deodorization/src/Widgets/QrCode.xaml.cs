@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ZXing;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     /// <summary>
     /// QrCode.xaml 的交互逻辑

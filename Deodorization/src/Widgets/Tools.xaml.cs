@@ -13,7 +13,7 @@ using Wifi.Wlan;
 using Deodorization.Cards;
 using System.Reflection.Emit;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     /// <summary>
     /// Tools.xaml 的交互逻辑

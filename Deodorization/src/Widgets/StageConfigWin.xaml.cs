@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using TtUI;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     public partial class StageConfigWin : Window
     {

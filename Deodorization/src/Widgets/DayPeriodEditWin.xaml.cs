@@ -7,7 +7,7 @@ using TtUI;
 using ZXing;
 using ZXing.Common;
 
-namespace Deodorization.Wigdets
+namespace Deodorization.Widgets
 {
     public partial class DayPeriodEditWin : Window
     {
