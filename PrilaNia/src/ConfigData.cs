@@ -256,7 +256,7 @@ namespace PrilaNia
             configs.Add(new ConfigModel
             {
                 Key = DB_VERSION,
-                Value = DataManager.VERSON_NO.ToString()
+                Value = DataManager.VERSION_NO.ToString()
             });
             // Booleans are stored through bool.ToString, giving "True" or "False"; readers must
             // parse that form, not "1" or "0".

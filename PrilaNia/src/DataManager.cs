@@ -13,7 +13,7 @@ namespace PrilaNia
         /// <summary>
         /// 数据库版本
         /// </summary>
-        public const int VERSON_NO = 18;
+        public const int VERSION_NO = 18;
         /// <summary>
         /// 数据库文件名
         /// </summary>
@@ -51,7 +51,7 @@ namespace PrilaNia
                 // by Upgrade instead.
                 ConfigData.Init();
             }
-            // Always runs; on a fresh database the stored version equals VERSON_NO, so no step
+            // Always runs; on a fresh database the stored version equals VERSION_NO, so no step
             // applies.
             Upgrade();
         }
@@ -211,7 +211,7 @@ namespace PrilaNia
                     // The counter exists only after a failed try; this resets it.
                     ConfigData.UpdateValue(ConfigData.UPGRADE_V16_FAIL_COUNT, "0");
                     // Written as 16 before later steps run; the final block below still brings it
-                    // to VERSON_NO.
+                    // to VERSION_NO.
                     ConfigData.UpdateValue(ConfigData.DB_VERSION, "16");
                     LogData.ToAdd("数据库升级至v16：阶段配置功能，手动基准已备份");
                 }
@@ -232,18 +232,18 @@ namespace PrilaNia
             {
                 ConfigData.AddOne(ConfigData.WATER_LEVEL_INVERT, false.ToString());
             }
-            // This step is tied to VERSON_NO (18); raising the constant without adding a new block
+            // This step is tied to VERSION_NO (18); raising the constant without adding a new block
             // would rerun only this step.
-            if (version < VERSON_NO)
+            if (version < VERSION_NO)
             {
                 ConfigData.AddOne(ConfigData.DAY_PERIOD_ENABLED, false.ToString());
                 ConfigData.AddOne(ConfigData.DAY_PERIOD_DATA, "[]");
             }
             // The version is written only after all steps have run, so an exception partway leaves
             // the old version and the next start repeats the steps.
-            if (version != VERSON_NO)
+            if (version != VERSION_NO)
             {
-                ConfigData.UpdateValue(ConfigData.DB_VERSION, VERSON_NO.ToString());
+                ConfigData.UpdateValue(ConfigData.DB_VERSION, VERSION_NO.ToString());
             }
         }
 

@@ -76,7 +76,7 @@ namespace Deodorization.Pages
             };
 
             //查询并修改NH3地址
-            vNh3QueryDetial.Click += (w, t) =>
+            vNh3QueryDetail.Click += (w, t) =>
             {
                 ((UIElement)w).IsEnabled = false;
                 try
