@@ -50,8 +50,8 @@ namespace Deodorization {
 
         public static bool IsRunning() {
             Process currentProcess = Process.GetCurrentProcess();
-            Process[] nProcess = Process.GetProcessesByName(currentProcess.ProcessName);
-            foreach(Process p in nProcess) {
+            Process[] processes = Process.GetProcessesByName(currentProcess.ProcessName);
+            foreach(Process p in processes) {
                 try {
                     // Matches on the full executable path, so a same-named program in another
                     // folder does not count. Processes whose MainModule cannot be read are
